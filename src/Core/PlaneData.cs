@@ -2,6 +2,7 @@ using Microsoft.FlightSimulator.SimConnect;
 using System;
 using System.Collections.Generic;
 using static DualLInkNet.Aircraft.AircraftDataDefinition;
+using DualLInkNet.Models;
 
 namespace DualLInkNet.Core
 {
@@ -418,7 +419,7 @@ namespace DualLInkNet.Core
             enableSmoothing = enabled;
             // Out-of-range strengths are clamped rather than rejected. For example, 5 becomes 1.0
             // and 0 becomes 0.1.
-            smoothingStrength = Math.Clamp(strength, 0.1, 1.0);
+            smoothingStrength = Math.Max(0.1, Math.Min(strength, 1.0));
         }
 
         public SimAircraftData PerformInterpolationStep()
@@ -546,12 +547,11 @@ namespace DualLInkNet.Core
             interp.Flaps = target.Flaps;
             interp.Gear = target.Gear;
 
-            interp.BeaconLight = target.BeaconLight;
-            interp.NavLight = target.NavLight;
-            interp.StrobeLight = target.StrobeLight;
-            interp.TaxiLight = target.TaxiLight;
-            interp.LandingLight = target.LandingLight;
-            interp.AvionicsMaster = target.AvionicsMaster;
+            interp.LightBeacon = target.LightBeacon;
+            interp.LightNav = target.LightNav;
+            interp.LightStrobe = target.LightStrobe;
+            interp.LightTaxi = target.LightTaxi;
+            interp.LightLanding = target.LightLanding;
 
             return interp;
         }

@@ -2,6 +2,7 @@ using System;
 using DualLInkNet.Aircraft;
 using Microsoft.FlightSimulator.SimConnect;
 using static DualLInkNet.Aircraft.AircraftDataDefinition;
+using DualLInkNet.Models;
 
 namespace DualLInkNet.Core
 {

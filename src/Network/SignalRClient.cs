@@ -3,6 +3,8 @@ using Microsoft.AspNetCore.SignalR.Client;			// HubConnection
 using System;
 using System.Threading.Tasks;						// Task
 using static DualLInkNet.Aircraft.AircraftDataDefinition;
+using DualLInkNet.Models;
+using DualLInkNet.Utils;
 
 namespace DualLInkNet.Network
 {
@@ -50,7 +52,7 @@ namespace DualLInkNet.Network
                     // state.
                     if (!isHost)
                     {
-                        var data = AircraftDataDefinition.ToSimAircraftData(dto);
+                        var data = DataConversionUtils.ToSimAircraftData(dto);
                         OnAircraftDataReceived?.Invoke(this, data);
                     }
                 });
@@ -111,7 +113,7 @@ namespace DualLInkNet.Network
 
             try
             {
-                var dto = AircraftDataDefinition.ToDto(data);
+                var dto = DataConversionUtils.ToDto(data);
                 await hubConnection.InvokeAsync("SendAircraftData", sessionCode, dto);
             }
             catch (Exception ex)

@@ -8,6 +8,7 @@ using DualLInkNet.Core;							// SimConnectManager, InterpolationEngine
 using DualLInkNet.Network;						// SignalRClient
 using DualLInkNet.Aircraft;						// SimAircraftData + AircraftDataDto + conversions
 using static DualLInkNet.Aircraft.AircraftDataDefinition;
+using DualLInkNet.Models;
 
 namespace DualLInkNet.UI
 {
