@@ -17,7 +17,7 @@ namespace DualLInkNet.Network
         private HubConnection? hubConnection;
         private string sessionCode = "";
         private bool isHost = false;
-        private const string HUB_URL = "https://signalr-server.example/sharedcockpithub";
+        private static readonly string HUB_URL = Environment.GetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL") ?? "https://signalr-server.example/sharedcockpithub";
 
         public event EventHandler<SimAircraftData>? OnAircraftDataReceived;
         public event EventHandler<G1000EventData>? OnG1000EventReceived;

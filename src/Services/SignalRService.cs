@@ -42,7 +42,7 @@ namespace DualLInkNet.Services
             
             // Build the connection
             hubConnection = new HubConnectionBuilder()
-                .WithUrl("https://cockpit-hub.example/sharedcockpithub")
+                .WithUrl(Environment.GetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL") ?? "https://cockpit-hub.example/sharedcockpithub")
                 .Build();
                 
             // Register event handlers
