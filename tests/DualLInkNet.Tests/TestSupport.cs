@@ -90,7 +90,10 @@ namespace DualLInkNet.Tests
 
         public static string Text(Form form, string field) => Run(() => Field<Control>(form, field).Text);
 
-        public static Button Button(Form form, string text) => Run(() => form.Controls.OfType<Button>().First(b => b.Text == text));
+        /// <summary>
+        /// Whether the form shows an enabled button with this text.
+        /// </summary>
+        public static bool Shows(Form form, string button) => Run(() => form.Controls.OfType<Button>().Any(b => b.Text == button && b.Enabled));
 
         /// <summary>
         /// Types the session code and clicks the button, as a pilot does.
