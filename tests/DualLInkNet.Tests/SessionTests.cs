@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Windows.Forms;
 using DualLInkNet.Core;
 using DualLInkNet.Models;
 using DualLInkNet.Network;
