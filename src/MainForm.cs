@@ -160,7 +160,7 @@ namespace DualLInkNet
                 BorderStyle = BorderStyle.FixedSingle
             };
             
-            var debugLabel = new Label() { Text = "Debug Log:", Top = 330, Left = 20, Width = 550 };
+            var debugLabel = new Label() { Text = "Debug Log:", Top = 330, Left = 20, Width = 460 };
             var clearLogBtn = new Button() { Text = "Clear Log", Top = 330, Left = 480, Width = 90, Height = 25 };
             clearLogBtn.Click += (s, e) => debugTextBox.Clear();
             
@@ -374,8 +374,8 @@ namespace DualLInkNet
                     if (syncTimer != null)
                     {
                         AppendDebug("Stopping sync loop as we no longer have control...");
-                        syncTimer.Stop();
-                        syncTimer.Dispose();
+                        syncTimer?.Stop();
+                        syncTimer?.Dispose();
                         syncTimer = null;
                     }
                     

@@ -1,4 +1,6 @@
+using System.Drawing;
 using System.Reflection;
+using System.Windows.Forms;
 using DualLInkNet.Core;
 using DualLInkNet.Models;
 using DualLInkNet.Network;
@@ -151,6 +153,30 @@ namespace DualLInkNet.Tests
             {
                 Shut(host);
                 if (joiner != null) Shut(joiner);
+            }
+        }
+
+        [Fact]
+        public void ClearLogButtonTakesTheClickAtItsCentreAndEmptiesTheLog()
+        {
+            new StateFile().Use();
+            var form = Open();
+            try
+            {
+                Ui.Run(() =>
+                {
+                    var log = Ui.Field<TextBox>(form, "debugTextBox");
+                    log.AppendText("a line of the log");
+                    var button = form.Controls.OfType<Button>().First(b => b.Text == "Clear Log");
+                    var centre = new Point(button.Left + button.Width / 2, button.Top + button.Height / 2);
+                    Assert.Same(button, form.GetChildAtPoint(centre));
+                    button.PerformClick();
+                    Assert.Equal("", log.Text);
+                });
+            }
+            finally
+            {
+                Shut(form);
             }
         }
 
