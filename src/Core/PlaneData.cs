@@ -490,16 +490,17 @@ namespace DualLInkNet.Core
             SimAircraftData interp = new SimAircraftData();
 
             // On the ground with near-zero ground speed, latitude and longitude always use 0.3.
-            // This holds even if the caller's stepSize differs.
+            // This holds even if the caller's stepSize differs. Longitude is shifted to 0..360 and
+            // back, so LerpAngle crosses the antimeridian the short way.
             if (onGround && Math.Abs(target.GroundSpeed) < 0.1)
             {
                 interp.Latitude = LerpVal(current.Latitude, target.Latitude, 0.3);
-                interp.Longitude = LerpVal(current.Longitude, target.Longitude, 0.3);
+                interp.Longitude = LerpAngle(current.Longitude + 180, target.Longitude + 180, 0.3) - 180;
             }
             else
             {
                 interp.Latitude = LerpVal(current.Latitude, target.Latitude, stepSize);
-                interp.Longitude = LerpVal(current.Longitude, target.Longitude, stepSize);
+                interp.Longitude = LerpAngle(current.Longitude + 180, target.Longitude + 180, stepSize) - 180;
             }
 
             if (onGround)

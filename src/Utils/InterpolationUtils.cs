@@ -125,14 +125,15 @@ namespace DualLInkNet.Utils
                 // When on ground and moving very slowly, reduce horizontal movement jitter
                 result.Latitude = LerpVal(current.Latitude, target.Latitude, LANDING_TOUCH_HEIGHT);
                 // A fixed factor of 0.3 is used here regardless of stepSize, for example 0.3 of a
-                // 10 m gap is 3 m per frame.
-                result.Longitude = LerpVal(current.Longitude, target.Longitude, LANDING_TOUCH_HEIGHT);
+                // 10 m gap is 3 m per frame. Longitude is shifted to 0..360 and back, so LerpAngle
+                // crosses the antimeridian the short way.
+                result.Longitude = LerpAngle(current.Longitude + 180, target.Longitude + 180, LANDING_TOUCH_HEIGHT) - 180;
             }
             else
             {
                 // The factor is not clamped, so a stepSize above 1 overshoots the target.
                 result.Latitude = LerpVal(current.Latitude, target.Latitude, stepSize * lightBoost);
-                result.Longitude = LerpVal(current.Longitude, target.Longitude, stepSize * lightBoost);
+                result.Longitude = LerpAngle(current.Longitude + 180, target.Longitude + 180, stepSize * lightBoost) - 180;
             }
             
             // Special altitude handling for landing scenarios

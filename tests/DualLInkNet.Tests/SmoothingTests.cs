@@ -66,13 +66,17 @@ namespace DualLInkNet.Tests
         }
 
         [Fact]
-        public void HeadingTakesTheShortWayRound()
+        public void HeadingAndLongitudeTakeTheShortWayRound()
         {
             Airborne();
             var turned = InterpolationUtils.InterpolateAircraftData(new SimAircraftData { Heading = 350 }, new SimAircraftData { Heading = 10 }, 0.5, false);
+            var crossed = InterpolationUtils.InterpolateAircraftData(new SimAircraftData { Longitude = 179 }, new SimAircraftData { Longitude = -179 }, 0.25, false);
+            var engine = Step(new InterpolationEngine(), new SimAircraftData { Latitude = 10, Longitude = 179.9 }, new SimAircraftData { Latitude = 10, Longitude = -179.9 });
 
             Assert.Equal(0, turned.Heading, 10);
             Assert.Equal(355, InterpolationUtils.LerpAngle(0, 350, 0.5), 10);
+            Assert.Equal(179.5, crossed.Longitude, 10);
+            Assert.Equal(179.91, engine.Longitude, 10);
         }
 
         private static SimAircraftData Step(InterpolationEngine engine, params SimAircraftData[] targets)
