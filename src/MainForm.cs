@@ -184,8 +184,17 @@ namespace DualLInkNet
                 ContextMenuStrip = contextMenu
             };
             
-            hostBtn.Click += async (s, e) => await OnHostClicked();
-            joinBtn.Click += async (s, e) => await OnJoinClicked();
+            // A hub that can't be reached throws out of ConnectToHubAsync; it is logged here.
+            hostBtn.Click += async (s, e) =>
+            {
+                try { await OnHostClicked(); }
+                catch (Exception ex) { AppendDebug($"Connection failed: {ex.Message}"); }
+            };
+            joinBtn.Click += async (s, e) =>
+            {
+                try { await OnJoinClicked(); }
+                catch (Exception ex) { AppendDebug($"Connection failed: {ex.Message}"); }
+            };
             
             this.Controls.Add(sessionLabel);
             this.Controls.Add(codeBox);
@@ -341,12 +350,15 @@ namespace DualLInkNet
         }
 
         /// <summary>
-        /// A new service is created on each call. Handlers are attached before ConnectAsync so no
-        /// event raised while connecting is missed. connected is set only after ConnectAsync
-        /// completes; if it throws, the exception reaches the click handler.
+        /// A new service is created on each call, after the previous one is disconnected. Handlers
+        /// are attached before ConnectAsync so no event raised while connecting is missed.
+        /// connected is set only after ConnectAsync completes; if it throws, the exception reaches
+        /// the click handler, which logs it.
         /// </summary>
         private async Task ConnectToHubAsync()
         {
+            if (signalRService != null)
+                await signalRService.DisconnectAsync();
             signalRService = new SignalRService();
             
             signalRService.OnControlStatusChanged += (s, hasControlNow) =>
@@ -415,8 +427,8 @@ namespace DualLInkNet
                     }
 
                     // First fix is applied directly, so smoothing starts from the real pose rather
-                    // than from 0,0.
-                    if (lastReceived.Latitude == 0 && lastReceived.Longitude == 0)
+                    // than from 0,0. With smoothing off, every packet is applied directly.
+                    if (!enableSmoothing || (lastReceived.Latitude == 0 && lastReceived.Longitude == 0))
                     {
                         lastReceived = data;
                         currentInterpolated = data;
@@ -500,6 +512,7 @@ namespace DualLInkNet
         {
             try
             {
+                simConnectService?.Dispose();
                 simConnectService = new SimConnectService(this.Handle);
                 
                 // Forwards sim samples only while this side holds control. The hub send is not
@@ -600,8 +613,8 @@ namespace DualLInkNet
                 // Self-stop in case control is lost between ticks.
                 if (!hasControl)
                 {
-                    syncTimer.Stop();
-                    syncTimer.Dispose();
+                    syncTimer?.Stop();
+                    syncTimer?.Dispose();
                     syncTimer = null;
                     AppendDebug("Sync timer stopped - no longer have control");
                     return;
@@ -703,7 +716,8 @@ namespace DualLInkNet
         }
 
         /// <summary>
-        /// Follower only. Nothing is applied when the sim is missing or smoothing is off.
+        /// Follower only. Nothing is applied when the sim is missing or smoothing is off; the data
+        /// handler then applies each packet as it arrives.
         /// </summary>
         private void InterpolationTimer_Elapsed(object? sender, ElapsedEventArgs e)
         {
@@ -724,13 +738,16 @@ namespace DualLInkNet
             
             try
             {
-                // A target at 0,0 means no data yet (see ResetInterpolationState).
-                if (targetData.Latitude != 0 || targetData.Longitude != 0)
+                // A target at 0,0 means no data yet (see ResetInterpolationState). It is copied
+                // under the lock it is written under, so one step never mixes two packets.
+                SimAircraftData target;
+                lock (receivedBuffer) target = targetData;
+                if (target.Latitude != 0 || target.Longitude != 0)
                 {
-                    InterpolationUtils.UpdateLightStates(currentInterpolated, targetData);
+                    InterpolationUtils.UpdateLightStates(currentInterpolated, target);
                     
                     double smoothingFactor;
-                    bool isOnGround = targetData.OnGround > 0.5;
+                    bool isOnGround = target.OnGround > 0.5;
                     
                     // Example at strength 0.5: 0.1 on the ground, 0.05 airborne. When stationary
                     // on the ground the value is fixed at 0.3, whatever the slider.
@@ -738,9 +755,9 @@ namespace DualLInkNet
                     {
                         smoothingFactor = smoothingStrength * 0.2;
                         
-                        if (Math.Abs(targetData.GroundSpeed) < 0.1 &&
-                            Math.Abs(targetData.VelocityBodyX) < 0.1 &&
-                            Math.Abs(targetData.VelocityBodyY) < 0.1)
+                        if (Math.Abs(target.GroundSpeed) < 0.1 &&
+                            Math.Abs(target.VelocityBodyX) < 0.1 &&
+                            Math.Abs(target.VelocityBodyY) < 0.1)
                         {
                             smoothingFactor = 0.3;
                         }
@@ -751,7 +768,7 @@ namespace DualLInkNet
                     }
                     
                     currentInterpolated = InterpolationUtils.InterpolateAircraftData(
-                        currentInterpolated, targetData, smoothingFactor, isOnGround);
+                        currentInterpolated, target, smoothingFactor, isOnGround);
 
                     // Re-checked because control can change on a hub thread during this tick.
                     if (!hasControl)

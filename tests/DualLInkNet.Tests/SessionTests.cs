@@ -48,9 +48,15 @@ namespace DualLInkNet.Tests
             var state = new StateFile(("PLANE LATITUDE", 40.25)).Use();
             var form = Open();
             var received = new List<AircraftDataDto>();
+            var hubUrl = Environment.GetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL");
             try
             {
+                // A hub that can't be reached is logged, and hosting again once it is up works.
+                Environment.SetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL", "http://127.0.0.1:1/sharedcockpithub");
                 Ui.Click(form, "Host Session", "Host-Job ");
+                Wait.Until(() => Ui.Text(form, "debugTextBox").Contains("Connection failed: "), "the failure in the log");
+                Environment.SetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL", hubUrl);
+                Ui.Click(form, "Host Session");
                 Wait.Until(() => Ui.Shows(form, "Give Controls"), "the host to connect");
                 var pilot = await Pilot("host-job", false, received);
 
@@ -61,6 +67,7 @@ namespace DualLInkNet.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("SHAREDCOCKPIT_HUB_URL", hubUrl);
                 Shut(form);
             }
         }
@@ -85,6 +92,11 @@ namespace DualLInkNet.Tests
                 Wait.Until(() => { seen.Add(state["PLANE LATITUDE"]); return seen.Last() > 30.999; }, "the newest target");
                 Assert.Contains(seen, latitude => latitude > 30.01 && latitude < 30.99);
                 Assert.Equal("Data: Alt=2000.0, GS=5.0, ON GROUND", Ui.Text(form, "statusLabel"));
+
+                // With smoothing off, each packet is written as it comes.
+                Ui.Run(() => Ui.Field<CheckBox>(form, "smoothingCheckbox").Checked = false);
+                await pilot.SendAircraftDataAsync(new AircraftDataDto { Latitude = 32, Longitude = 10, Altitude = 2000, GroundSpeed = 5, OnGround = 1 });
+                Wait.Until(() => state["PLANE LATITUDE"] == 32, "the packet as it came");
                 await pilot.DisconnectAsync();
             }
             finally
