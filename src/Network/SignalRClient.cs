@@ -79,13 +79,20 @@ namespace DualLInkNet.Network
                     return Task.CompletedTask;
                 };
 
-                hubConnection.Reconnected += (connectionId) =>
+                hubConnection.Reconnected += async (connectionId) =>
                 {
                     LogMessage($"Connection restored with ID: {connectionId}");
-                    //  Re-join the session after reconnect
-                    hubConnection.InvokeAsync("JoinSession", sessionCode);
-                    OnConnectionStatusChanged?.Invoke(this, true);
-                    return Task.CompletedTask;
+                    //  Re-join the session after reconnect; connected is reported only once the
+                    // session is joined again, and a failed join is logged.
+                    try
+                    {
+                        await hubConnection.InvokeAsync("JoinSession", sessionCode);
+                        OnConnectionStatusChanged?.Invoke(this, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage($"Re-joining session failed: {ex.Message}");
+                    }
                 };
 
                 // Wait for connection to establish

@@ -173,6 +173,7 @@ namespace DualLInkNet.UI
                 isHost = true;
                 ConnectToSimConnect();
 
+                networkClient?.Dispose();
                 networkClient = new SignalRClient();
                 networkClient.OnLogMessage += (s, msg) => AppendDebug(msg);
                 await networkClient.ConnectAsync(sessionCode, asHost: true);
@@ -202,6 +203,7 @@ namespace DualLInkNet.UI
                 // blended with stale values.
                 interpolationEngine?.Reset();
 
+                networkClient?.Dispose();
                 networkClient = new SignalRClient();
                 networkClient.OnLogMessage += (s, msg) => AppendDebug(msg);
                 // Subscribed before ConnectAsync so data arriving right after JoinSession is not
@@ -232,10 +234,10 @@ namespace DualLInkNet.UI
         private void NetworkClient_OnG1000EventReceived(object? sender, G1000EventData eventData)
         {
             // Events arrive on a SignalR thread; CleanupConnections can null simConnectManager at
-            // any time, so it is checked per event.
+            // any time, even between the check and the call, so the call reads it again.
             if (!isHost && simConnectManager != null)
             {
-                simConnectManager.ProcessG1000Event(eventData);
+                simConnectManager?.ProcessG1000Event(eventData);
             }
         }
 
@@ -251,8 +253,9 @@ namespace DualLInkNet.UI
                     statusLabel.Text = $"Data: Alt={data.Altitude:F1}, GS={data.GroundSpeed:F1}, {(onGround ? "ON GROUND" : "AIRBORNE")}";
                 });
 
-                // Send to interpolation engine
-                interpolationEngine?.SetTargetState(data);
+                // Send to interpolation engine, under the lock an interpolation step holds, so a
+                // step never reads half of one target and half of the next.
+                lock (interpolationEngine!) interpolationEngine.SetTargetState(data);
             }
         }
 
@@ -261,7 +264,8 @@ namespace DualLInkNet.UI
             try
             {
                 // The window handle is passed so SimConnect can post its messages to this form,
-                // handled in DefWndProc.
+                // handled in DefWndProc. A manager from an earlier click is released first.
+                simConnectManager?.Dispose();
                 simConnectManager = new SimConnectManager(this.Handle);
                 simConnectManager.OnLogMessage += (s, msg) => AppendDebug(msg);
 
@@ -307,14 +311,15 @@ namespace DualLInkNet.UI
             {
                 // Each tick (every 50 ms) asks for one sample; the reply comes back through
                 // OnAircraftDataReceived and is forwarded to the hub.
-                simConnectManager.RequestAircraftData();
+                simConnectManager?.RequestAircraftData();
             }
         }
 
         private void InterpolationTimer_Elapsed(object? sender, ElapsedEventArgs e)
         {
-            // Client only: timer is started in OnJoinClicked after ConnectToSimConnect()
-            if (!isHost && simConnectManager != null)
+            // Client only: timer is started in OnJoinClicked after ConnectToSimConnect(). A tick
+            // that finds the previous one still running is skipped.
+            if (!isHost && simConnectManager != null && Monitor.TryEnter(interpolationEngine!))
             {
                 try
                 {
@@ -323,19 +328,23 @@ namespace DualLInkNet.UI
                     var interpolatedData = interpolationEngine!.PerformInterpolationStep();
 
                     // Apply the interpolated data directly
-                    simConnectManager.ApplyAircraftData(interpolatedData);
+                    simConnectManager?.ApplyAircraftData(interpolatedData);
 
                     // Apply smoothed airspeed
                     var smoothedAirspeed = interpolationEngine.GetCurrentAirspeed();
                     // Airspeed is applied separately after the full state, so the smoothed value
                     // is the one left in the simulator.
-                    simConnectManager.SetAirspeed(smoothedAirspeed.AirspeedIndicated);
+                    simConnectManager?.SetAirspeed(smoothedAirspeed.AirspeedIndicated);
                 }
                 catch (Exception ex)
                 {
                     // Errors are logged and the timer keeps running so a single bad step does not
                     // stop the client.
                     AppendDebug($"Interpolation error: {ex.Message}");
+                }
+                finally
+                {
+                    Monitor.Exit(interpolationEngine);
                 }
             }
         }

@@ -218,6 +218,11 @@ namespace DualLInkNet.Tests
                 await host.SendG1000EventAsync("g1000-job", new G1000EventData { EventID = (int)G1000EventManager.G1000_EVENT_ID.AP_FLC_HOLD, EventParam = 2 });
                 Wait.Until(() => state.Lines().TryGetValue("EVENT FLIGHT_LEVEL_CHANGE", out var value) && value == "2", "the G1000 event");
                 await other.DisconnectAsync();
+
+                // Joining again releases the earlier hub connection.
+                var earlier = Ui.Field<SignalRClient>(form, "networkClient");
+                Ui.Click(form, "Join Session");
+                Wait.Until(() => Ui.Field<SignalRClient>(form, "networkClient") != earlier && !earlier.IsConnected(), "the earlier connection to close");
             }
             finally
             {
