@@ -320,7 +320,7 @@ namespace DualLInkNet.Core
             {
                 try
                 {
-                    simConnect.MapClientEventToSimEvent((Enum)mapping.Key, mapping.Value);
+                    simConnect.MapClientEventToSimEvent(mapping.Key, mapping.Value);
                 }
                 catch (Exception ex)
                 {
@@ -345,9 +345,9 @@ namespace DualLInkNet.Core
                 // DEFINITIONS.G1000Data.
                 simConnect.TransmitClientEvent(
                     SimConnect.SIMCONNECT_OBJECT_ID_USER,
-                    (Enum)eventId,
+                    eventId,
                     eventData,
-                    (Enum)DualLInkNet.Aircraft.AircraftDataDefinition.DEFINITIONS.G1000Data,
+                    DEFINITIONS.G1000Data,
                     SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY
                 );
             }
