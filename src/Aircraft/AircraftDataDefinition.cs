@@ -16,9 +16,6 @@ namespace DualLInkNet.Aircraft
             LightData
         }
 
-        /// <summary>
-        /// AircraftRequest must stay 0: the receive handlers compare dwRequestID with 0.
-        /// </summary>
         public enum DATA_REQUESTS
         {
             AircraftRequest = 0

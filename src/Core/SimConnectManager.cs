@@ -122,8 +122,7 @@ namespace DualLInkNet.Core
 
         private void SimConnect_OnRecvSimobjectData(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA data)
         {
-            // Use simple request IDs
-            if (data.dwRequestID == 0) // Aircraft request
+            if (data.dwRequestID == (uint)DATA_REQUESTS.AircraftRequest)
             {
                 try
                 {
@@ -157,7 +156,7 @@ namespace DualLInkNet.Core
             if (simConnect != null)
             {
                 simConnect.Dispose();
-                simConnect = null!;
+                simConnect = null;
             }
             connected = false;
         }
