@@ -1,4 +1,3 @@
-using DualLInkNet.Aircraft;							// AircraftDataDto + conversions
 using Microsoft.AspNetCore.SignalR.Client;			// HubConnection
 using System;
 using System.Threading.Tasks;						// Task

@@ -1,12 +1,9 @@
 using System;
 using System.Windows.Forms;						// Form, Label, TextBox, Button, MessageBox
-using System.Runtime.InteropServices;			// DllImport
-using Microsoft.FlightSimulator.SimConnect;		// SimConnect API & enums
 using System.Threading.Tasks;					// Task
 using System.Timers;							// Timer
 using DualLInkNet.Core;							// SimConnectManager, InterpolationEngine
 using DualLInkNet.Network;						// SignalRClient
-using DualLInkNet.Aircraft;						// SimAircraftData + AircraftDataDto + conversions
 using static DualLInkNet.Aircraft.AircraftDataDefinition;
 using DualLInkNet.Models;
 
