@@ -307,7 +307,7 @@ namespace DualLInkNet
             StartSyncLoop();
             
             statusLabel.Text = $"Hosting session '{sessionCode.ToUpper()}'";
-            AppendDebug($"Host mode activated with flight controls.");
+            AppendDebug("Host mode activated with flight controls.");
         }
 
         /// <summary>
@@ -325,7 +325,7 @@ namespace DualLInkNet
             UpdateControlButton();
             
             statusLabel.Text = $"Joined session '{sessionCode.ToUpper()}' as PM";
-            AppendDebug($"Client mode activated, waiting for aircraft data.");
+            AppendDebug("Client mode activated, waiting for aircraft data.");
 
             interpolationTimer.Start();
             ResetInterpolationState();
@@ -626,7 +626,7 @@ namespace DualLInkNet
                     // 50 ms.
                     consecutiveErrorCount++;
                     if (consecutiveErrorCount % 20 == 0) 
-                        AppendDebug($"SimConnect unavailable - sync paused");
+                        AppendDebug("SimConnect unavailable - sync paused");
                     return;
                 }
                 
@@ -634,7 +634,7 @@ namespace DualLInkNet
                 {
                     consecutiveErrorCount++;
                     if (consecutiveErrorCount % 20 == 0) 
-                        AppendDebug($"Network connection issue - sync paused");
+                        AppendDebug("Network connection issue - sync paused");
                     return;
                 }
                 
@@ -669,7 +669,7 @@ namespace DualLInkNet
                     if (consecutiveErrorCount == 5)
                     {
                         syncTimer.Interval = Math.Min(syncTimer.Interval * 1.5, 200);
-                        AppendDebug($"SimConnect errors detected - temporarily reducing sync rate");
+                        AppendDebug("SimConnect errors detected - temporarily reducing sync rate");
                     }
                     
                     if (consecutiveErrorCount % 20 == 0)
@@ -872,7 +872,7 @@ namespace DualLInkNet
 
         private void LogError(string message)
         {
-            AppendDebug($"ERROR: " + message);
+            AppendDebug("ERROR: " + message);
         }
         
         protected override void Dispose(bool disposing)

@@ -96,7 +96,7 @@ namespace DualLInkNet.Network
 
                 // Wait for connection to establish
                 await hubConnection.StartAsync();
-                LogMessage($"Connected to hub");
+                LogMessage("Connected to hub");
 
                 // Wait for session to be joined before proceeding
                 await hubConnection.InvokeAsync("JoinSession", sessionCode);

@@ -219,9 +219,8 @@ namespace DualLInkNet.Utils
                 // Altitude is below 0.1 here, so the factor lies between 0 and 1. At 0.05 the
                 // factor is 0.5, which is an even blend. At altitude 0 the target value is taken
                 // fully.
-                double smoothedVS = (current.VerticalSpeed * (1.0 - settlingFactor)) + 
-                                    (target.VerticalSpeed * settlingFactor);
-                result.VerticalSpeed = smoothedVS;
+                result.VerticalSpeed = (current.VerticalSpeed * (1.0 - settlingFactor)) + 
+                                       (target.VerticalSpeed * settlingFactor);
             }
             else
             {
